@@ -66,19 +66,19 @@ namespace IID_BSP
 
                 br.BaseStream.Position = 316;
 
-                int primitivesLength = br.ReadInt32();
+                int brushSidesLength = br.ReadInt32();
                 br.BaseStream.Position -= 8;
                 br.BaseStream.Position = br.ReadInt32();
                 
-                Dictionary<long, bool> primitivesStreamOffset = new Dictionary<long, bool>();
+                Dictionary<long, bool> brushSideTexInfoOffsets = new Dictionary<long, bool>();
 
-                for (int i = 0; i < primitivesLength / 8; i++)
+                for (int i = 0; i < brushSidesLength / 8; i++)
                 {
                     br.BaseStream.Position += 2;
                     if (!isNoPortalTextureIndex[br.ReadInt16()])
-                        primitivesStreamOffset.Add(br.BaseStream.Position - 2, false);
+                        brushSideTexInfoOffsets.Add(br.BaseStream.Position - 2, false);
                     else
-                        primitivesStreamOffset.Add(br.BaseStream.Position - 2, true);
+                        brushSideTexInfoOffsets.Add(br.BaseStream.Position - 2, true);
                     br.ReadInt32();
                 }
                 br.Close();
@@ -88,10 +88,10 @@ namespace IID_BSP
                 File.Copy(arg, filePathProcessed, true);
 
                 BinaryWriter bw = new BinaryWriter(new FileStream(filePathProcessed, FileMode.Open));
-                foreach (var primitiveStreamOffset in primitivesStreamOffset)
+                foreach (var brushSideTexInfoOffset in brushSideTexInfoOffsets)
                 {
-                    bw.BaseStream.Position = primitiveStreamOffset.Key;
-                    bw.Write((short)(primitiveStreamOffset.Value ? firstNoPortalTextureIndex : 0));
+                    bw.BaseStream.Position = brushSideTexInfoOffset.Key;
+                    bw.Write((short)(brushSideTexInfoOffset.Value ? firstNoPortalTextureIndex : 0));
                 }
                 bw.Close();
             }
