@@ -43,11 +43,8 @@ namespace IID_BSP.Helpers
 
         public static TStruct GetStruct<TStruct>(byte[] data, Type t) where TStruct : new()
         {
-            int TSize = Marshal.SizeOf(typeof(TStruct));
-            TStruct value = new TStruct();
-
             var rtn = GCHandle.Alloc(data, GCHandleType.Pinned);
-            value = (TStruct)Marshal.PtrToStructure(rtn.AddrOfPinnedObject(), t);
+            TStruct value = (TStruct)Marshal.PtrToStructure(rtn.AddrOfPinnedObject(), t);
             rtn.Free();
 
             return value;
